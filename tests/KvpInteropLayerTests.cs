@@ -10,7 +10,7 @@ namespace Lorvevo.HyperSnapshot.Tests
     public sealed class KvpInteropLayerTests
     {
         [Fact]
-        public void OnlyTheLastRequestsAnswerIsTakenAndAnEmptyListIsNotReceived()
+        public void OnlyTheLastRequestsAnswerIsTakenAndAnEmptyListIsReceived()
         {
             KvpInteropLayer Layer = new KvpInteropLayer();
             BlockingCollection<string> Events = new BlockingCollection<string>();
@@ -27,12 +27,12 @@ namespace Lorvevo.HyperSnapshot.Tests
                 Thread.Sleep(2000);
                 KvpHost.Answer("Snapshot", "Failed");
                 KvpHost.Answer("List", KvpHost.List());
-                KvpHost.WaitUntil(() => Layer.CurrentSnapshots != null);
+                KvpHost.WaitUntil(() => Events.Count == 5);
                 Layer.Deinitialize();
             }
 
             Assert.Empty(Layer.CurrentSnapshots);
-            Assert.Equal(new[] { "SnapshotStarted", "SnapshotStarted", "SnapshotCompleted False", "ListRequestStarted" }, Events);
+            Assert.Equal(new[] { "SnapshotStarted", "SnapshotStarted", "SnapshotCompleted False", "ListRequestStarted", "ListReceived" }, Events);
         }
     }
 }

@@ -78,6 +78,11 @@ namespace App.Ui.Tests
                 KvpHost.WaitUntil(() => Items["StatusItem"].Text == "Hyper-V host not connected");
                 Assert.Equal("Lost connection to Hyper-V host", TrayIcon.BalloonTipText);
 
+                // Back with all snapshots deleted: "Revert to" drops them
+                Host.Beat(true);
+                KvpHost.Answer("List", KvpHost.List());
+                KvpHost.WaitUntil(() => RevertItems.Enabled && (string)OnUi(() => Menu(RevertItems)) == "Revert to()");
+
                 // Exit: the program ends and removes its icon
                 OnUi(() => { Items.Cast<ToolStripItem>().Last().PerformClick(); return null; });
                 Assert.True(UiThread.Join(10000));

@@ -173,10 +173,7 @@ namespace Lorvevo.HyperSnapshot
                 if (Command == "List")
                 {
                     CurrentSnapshots = (List<VirtualMachineSnapshot>)SnapshotsSerializer.Deserialize(new StringReader(Answer));
-                    if (CurrentSnapshots.Count > 0)
-                    {
-                        SnapshotsListReceived?.Invoke(this, EventArgs.Empty);
-                    }
+                    SnapshotsListReceived?.Invoke(this, EventArgs.Empty);
                 }
                 else if (Command == "Snapshot")
                 {

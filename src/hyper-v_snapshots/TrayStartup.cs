@@ -193,7 +193,10 @@ namespace App.Ui
 
                     // Clear and re-build all snapshot items
                     RevertToMenuItem.DropDownItems.Clear();
-                    CreateSubContextMenu(RevertToMenuItem, Layer.CurrentSnapshots[0]);
+                    if (Layer.CurrentSnapshots.Count > 0)
+                    {
+                        CreateSubContextMenu(RevertToMenuItem, Layer.CurrentSnapshots[0]);
+                    }
                 }
             }
         }
