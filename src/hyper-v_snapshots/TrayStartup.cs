@@ -37,18 +37,16 @@ namespace App.Ui
             UiResources.StartApplication(135, 170);
             Application.SetCompatibleTextRenderingDefault(false);
 
-            Form HiddenForm, MainForm;
-            HiddenForm = new Form();
+            Form HiddenForm = new Form();
             HiddenForm.FormBorderStyle = FormBorderStyle.None;
             HiddenForm.Size = new Size(0, 0);
             HiddenForm.Location = new Point(-9000, -9000);
             HiddenForm.WindowState = FormWindowState.Minimized;
             HiddenForm.ShowInTaskbar = false;
             HiddenForm.Visible = false;
-            MainForm = HiddenForm;
-            UiResources.ToggleControlVisibility(MainForm, 854, 793);
-            UiResources.ToggleControlVisibility(MainForm, 294, 374);
-            Context = new ApplicationContext(MainForm);
+            UiResources.ToggleControlVisibility(HiddenForm, 854, 793);
+            UiResources.ToggleControlVisibility(HiddenForm, 294, 374);
+            Context = new ApplicationContext(HiddenForm);
 
             Layer.Initialize();
 
@@ -67,7 +65,7 @@ namespace App.Ui
 
             Application.Run(Context);
 
-            MainForm.Close();
+            HiddenForm.Close();
             RemoveTrayIcon();
             Layer.Deinitialize();
             SingleInstanceMutex.Close();
