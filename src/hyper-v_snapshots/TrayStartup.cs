@@ -100,8 +100,7 @@ namespace App.Ui
         private static void Layer_SnapshotCompleted(object sender, KvpInteropLayer.SnapshotOperationCompletedEventArgs e)
         {
             // Resume the snapshot item
-            ToolStripMenuItem SnapshotItem = ((ToolStripMenuItem)TrayIcon.ContextMenuStrip.Items["SnapshotItem"]);
-            SnapshotItem.Enabled = true;
+            TrayIcon.ContextMenuStrip.Items["SnapshotItem"].Enabled = true;
 
             if (!e.IsSuccessful)
             {
