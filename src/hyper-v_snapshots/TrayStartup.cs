@@ -135,7 +135,7 @@ namespace App.Ui
             // Resume the snapshot items when got a refreshed snapshot list
             TrayIcon.ContextMenuStrip.Items["RevertItems"].Enabled = true;
 
-            TrayStartup.ShowBalloonTip("Updated snapshot information loaded", ToolTipIcon.Info);
+            ShowBalloonTip("Updated snapshot information loaded", ToolTipIcon.Info);
         }
 
         private static void Layer_HostDisconnected(object sender, EventArgs e)
@@ -151,8 +151,8 @@ namespace App.Ui
         /// <param name="e">Event Arguments</param>
         private static void Layer_HostConnected(object sender, EventArgs e)
         {
-            TrayStartup.ShowBalloonTip("Hyper-V host connected", ToolTipIcon.Info);
-            TrayStartup.UpdateIcon();
+            ShowBalloonTip("Hyper-V host connected", ToolTipIcon.Info);
+            UpdateIcon();
         }
 
         /// <summary>
@@ -277,8 +277,7 @@ namespace App.Ui
         /// <param name="e">Event Arguments</param>
         private static void SnapshotNowMenuItem_Click(object sender, EventArgs e)
         {
-            bool IsSuccessful;
-            IsSuccessful = Launcher.AppBootstrap.CheckLayerState(Layer, 858, 873);
+            bool IsSuccessful = Launcher.AppBootstrap.CheckLayerState(Layer, 858, 873);
 
             // Check whether connected to host before snapshotting
             if (IsSuccessful)
@@ -309,10 +308,9 @@ namespace App.Ui
         private static void RevertMenuItem_Click(object sender, EventArgs e)
         {
             // Take click action
-            bool IsSuccessful;
             ToolStripMenuItem SnapshotMenuItem = (ToolStripMenuItem)sender;
             VirtualMachineSnapshot RestoreSnapshot = (VirtualMachineSnapshot)SnapshotMenuItem.Tag;
-            IsSuccessful = Launcher.AppBootstrap.CheckLayerState(Layer, 992, 979);
+            bool IsSuccessful = Launcher.AppBootstrap.CheckLayerState(Layer, 992, 979);
 
             if (IsSuccessful)
             {
